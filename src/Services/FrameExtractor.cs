@@ -404,7 +404,7 @@ namespace PetDesktop.Services
                         return new Point2d(width / 2.0, height / 2.0);
 
                     var bb = Cv2.BoundingRect(pts);
-                    return mode == AlignAnchor.FeetBottom
+                    return mode == AlignAnchor.BottomCenter
                         ? new Point2d(bb.X + bb.Width / 2.0, bb.Y + bb.Height)
                         : new Point2d(bb.X + bb.Width / 2.0, bb.Y + bb.Height / 2.0);
                 }

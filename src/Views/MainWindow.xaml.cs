@@ -13,7 +13,7 @@ using PetDesktop.Services;
 
 namespace PetDesktop.Views
 {
-    public partial class MainWindow : Window
+    public partial class MainWindow : System.Windows.Window
     {
         /// <summary>
         /// Only this many frames are decoded for preview, so the index slider runs from 0 to 11.

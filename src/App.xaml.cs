@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace PetDesktop
+{
+    public partial class App : Application
+    {
+    }
+}
