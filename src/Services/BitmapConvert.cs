@@ -13,14 +13,7 @@ namespace PetDesktop.Services
         /// </summary>
         public static BitmapSource ToBitmapSource(Mat mat)
         {
-            PixelFormat format;
-            if (mat.Type() == MatType.CV_8UC1)
-                format = PixelFormats.Gray8;
-            else if (mat.Type() == MatType.CV_8UC4)
-                format = PixelFormats.Bgra32;
-            else
-                throw new PetDesktopException("不支持的图像格式：" + mat.Type());
-
+            PixelFormat format = mat.Channels() == 1 ? PixelFormats.Gray8 : PixelFormats.Bgra32;
             int stride = (int)mat.Step();
             // Create copies the buffer, so the bitmap does not depend on the Mat's memory.
             var bitmap = BitmapSource.Create(mat.Width, mat.Height, 96, 96, format, null, mat.Data, stride * mat.Height, stride);
