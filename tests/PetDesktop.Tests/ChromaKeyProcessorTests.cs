@@ -10,7 +10,7 @@ namespace PetDesktop.Tests
         private static readonly Scalar Green = new Scalar(0, 255, 0);
         private static readonly Scalar Red = new Scalar(0, 0, 255);
 
-        /// <summary>A green-screen frame with a red figure at <paramref name="figure"/>.</summary>
+        /// <summary>A green-screen frame with a red figure in each of <paramref name="figures"/>.</summary>
         internal static Mat GreenFrame(params Rect[] figures)
         {
             var frame = new Mat(60, 80, MatType.CV_8UC3, Green);

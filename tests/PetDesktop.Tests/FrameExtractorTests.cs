@@ -89,8 +89,9 @@ namespace PetDesktop.Tests
                 using (var bgra = Cv2.ImRead(file, ImreadModes.Unchanged))
                 using (var alpha = bgra.ExtractChannel(3))
                 {
-                    Assert.Equal(manifest.AnchorX, FigureAnchor(alpha).X, 0.5);
-                    Assert.Equal(manifest.AnchorY, FigureAnchor(alpha).Y, 0.5);
+                    var anchor = FigureAnchor(alpha);
+                    Assert.Equal(manifest.AnchorX, anchor.X, 0.5);
+                    Assert.Equal(manifest.AnchorY, anchor.Y, 0.5);
                 }
         }
 
