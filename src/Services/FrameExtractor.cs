@@ -51,9 +51,9 @@ namespace PetDesktop.Services
                 {
                     string tempDir = Path.Combine(Path.GetTempPath(), "PetDesktop");
                     Directory.CreateDirectory(tempDir);
-                    // The name is fixed, so every non-ASCII source overwrites the same temp file.
+                    // Each source gets its own temp file, so a preview and an extraction can run at once.
                     // The original extension is kept.
-                    _tempCopy = Path.Combine(tempDir, "source" + Path.GetExtension(path));
+                    _tempCopy = Path.Combine(tempDir, "source_" + Guid.NewGuid().ToString("N") + Path.GetExtension(path));
                     File.Copy(path, _tempCopy, overwrite: true);
                     openPath = _tempCopy;
                 }
@@ -68,9 +68,10 @@ namespace PetDesktop.Services
             if (!Capture.IsOpened())
             {
                 // A constructor that throws is never disposed by the caller's using block, so the
-                // capture is released here.
+                // capture and the temp copy are released here.
                 Capture.Dispose();
                 Capture = null;
+                Dispose();
                 throw new PetDesktopException(
                     "无法打开视频：" + path + Environment.NewLine +
                     "请确认文件未损坏，且输出目录下存在 opencv_videoio_ffmpeg450_64.dll（由 NuGet 自动复制）。");

@@ -125,6 +125,36 @@ namespace PetDesktop.Tests
         }
 
         [Fact]
+        public void TwoNonAsciiVideosOpenAtOnceEachKeepTheirOwnFrames()
+        {
+            string first = Path.Combine(_dir, "小猫.avi"), second = Path.Combine(_dir, "小狗.avi");
+            // Noise keeps the first video too large for the decoder to have read it whole on opening.
+            WriteVideo(first, 320, 240, f => Cv2.Randu(f, Scalar.All(0), Scalar.All(255)));
+            WriteVideo(second, 40, 30, f => { });
+
+            using (var source = new VideoSource(first))
+            {
+                new VideoSource(second).Dispose();
+                int frames = 0;
+                using (var mat = new Mat())
+                    while (source.Capture.Read(mat) && !mat.Empty() && mat.Width == 320)
+                        frames++;
+                Assert.Equal(VideoFrames, frames);
+            }
+        }
+
+        private static void WriteVideo(string path, int width, int height, Action<Mat> paint)
+        {
+            using (var writer = new VideoWriter(path, FourCC.MJPG, 10, new Size(width, height)))
+            using (var frame = new Mat(height, width, MatType.CV_8UC3))
+                for (int i = 0; i < VideoFrames; i++)
+                {
+                    paint(frame);
+                    writer.Write(frame);
+                }
+        }
+
+        [Fact]
         public void BuildScheduleSpreadsEvenlyAndRepeatsWhenShort()
         {
             Assert.Equal(new[] { 0, 12, 25, 38, 50, 62, 75, 88 }, FrameExtractor.BuildSchedule(100, 8));
