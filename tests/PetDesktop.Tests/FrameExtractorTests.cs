@@ -21,17 +21,21 @@ namespace PetDesktop.Tests
             _video = Path.Combine(_dir, "pet.avi");
             _output = Path.Combine(_dir, "frames");
             // The red figure moves 2 pixels right each frame, so its place tells which frame it is.
-            using (var writer = new VideoWriter(_video, FourCC.MJPG, 10, new Size(80, 60)))
-            {
-                for (int i = 0; i < VideoFrames; i++)
-                    using (var frame = ChromaKeyProcessorTests.GreenFrame(new Rect(4 + 2 * i, 15, 20, 30)))
-                        writer.Write(frame);
-            }
+            WriteVideo(_video, 80, 60, i => ChromaKeyProcessorTests.GreenFrame(new Rect(4 + 2 * i, 15, 20, 30)));
         }
 
         public void Dispose()
         {
             Directory.Delete(_dir, true);
+        }
+
+        /// <summary>Writes a 10 fps MJPG video of <see cref="VideoFrames"/> frames, frame i drawn by <paramref name="frame"/>.</summary>
+        private static void WriteVideo(string path, int width, int height, Func<int, Mat> frame)
+        {
+            using (var writer = new VideoWriter(path, FourCC.MJPG, 10, new Size(width, height)))
+                for (int i = 0; i < VideoFrames; i++)
+                    using (var mat = frame(i))
+                        writer.Write(mat);
         }
 
         private static Point2d FigureAnchor(Mat alpha)
@@ -129,8 +133,13 @@ namespace PetDesktop.Tests
         {
             string first = Path.Combine(_dir, "小猫.avi"), second = Path.Combine(_dir, "小狗.avi");
             // Noise keeps the first video too large for the decoder to have read it whole on opening.
-            WriteVideo(first, 320, 240, f => Cv2.Randu(f, Scalar.All(0), Scalar.All(255)));
-            WriteVideo(second, 40, 30, f => { });
+            WriteVideo(first, 320, 240, i =>
+            {
+                var frame = new Mat(240, 320, MatType.CV_8UC3);
+                Cv2.Randu(frame, Scalar.All(0), Scalar.All(255));
+                return frame;
+            });
+            WriteVideo(second, 40, 30, i => new Mat(30, 40, MatType.CV_8UC3, Scalar.All(0)));
 
             using (var source = new VideoSource(first))
             {
@@ -141,17 +150,6 @@ namespace PetDesktop.Tests
                         frames++;
                 Assert.Equal(VideoFrames, frames);
             }
-        }
-
-        private static void WriteVideo(string path, int width, int height, Action<Mat> paint)
-        {
-            using (var writer = new VideoWriter(path, FourCC.MJPG, 10, new Size(width, height)))
-            using (var frame = new Mat(height, width, MatType.CV_8UC3))
-                for (int i = 0; i < VideoFrames; i++)
-                {
-                    paint(frame);
-                    writer.Write(frame);
-                }
         }
 
         [Fact]
