@@ -299,10 +299,9 @@ namespace PetDesktop.Views
             try
             {
                 // 探测文件信息和预览帧都是纯 OpenCV 工作，放到线程池。
-                string localPath = path;
-                VideoInfo info = await Task.Run(() => FrameExtractor.Probe(localPath));
+                VideoInfo info = await Task.Run(() => FrameExtractor.Probe(path));
                 List<Mat> previewFrames = await Task.Run(() =>
-                    FrameExtractor.LoadPreviewFrames(localPath, PreviewFrameCount, CancellationToken.None));
+                    FrameExtractor.LoadPreviewFrames(path, PreviewFrameCount, CancellationToken.None));
 
                 // The old frames are disposed only after the new ones have loaded. A failed import
                 // jumps to the catch and leaves the previous preview usable.
@@ -688,7 +687,7 @@ namespace PetDesktop.Views
             // Each sector spans 45°, and % 8 folds the top back to 0. A normalized 350° gives
             // 7.78, which rounds to 8 and wraps to 上. Math.Round rounds halves to even, so 22.5°
             // reads 上 and 67.5° reads 右.
-            int sector = (int)Math.Round(Services.HeadAngleAnimator.Normalize360(deg) / 45.0) % 8;
+            int sector = (int)Math.Round(HeadAngleAnimator.Normalize360(deg) / 45.0) % 8;
             return names[sector];
         }
 
