@@ -59,10 +59,9 @@ namespace PetDesktop.Services
                 {
                     // 先腐蚀收紧边界，再高斯模糊让形状边缘有真实过渡
                     int r = options.FeatherRadius;
-                    // Precedence makes this (r * 2 + 1) | 1, which is already odd, so r = 3 gives
-                    // k = 7. Eroding with that ellipse pulls the edge in by about r pixels, then
-                    // the blur of the same size spreads it back out as a soft ramp.
-                    int k = r * 2 + 1 | 1;
+                    // r = 3 gives k = 7. Eroding with that ellipse pulls the edge in by about r
+                    // pixels, then the blur of the same size spreads it back out as a soft ramp.
+                    int k = r * 2 + 1;
                     using (var tight = Cv2.GetStructuringElement(MorphShapes.Ellipse, new Size(k, k)))
                         Cv2.Erode(alpha, alpha, tight, iterations: 1);
                     Cv2.GaussianBlur(alpha, alpha, new Size(k, k), 0, 0, BorderTypes.Reflect101);
@@ -193,13 +192,13 @@ namespace PetDesktop.Services
                 // 取图像上、左、右三侧的外围区域做背景取样
                 int marginX = Math.Max(4, bgr.Cols / 20);
                 int marginY = Math.Max(4, bgr.Rows / 20);
-                using (var t1 = roiMask[new Rect(0, 0, bgr.Cols, marginY)])
-                using (var t2 = roiMask[new Rect(0, 0, marginX, bgr.Rows)])
-                using (var t3 = roiMask[new Rect(bgr.Cols - marginX, 0, marginX, bgr.Rows)])
+                using (var top = roiMask[new Rect(0, 0, bgr.Cols, marginY)])
+                using (var left = roiMask[new Rect(0, 0, marginX, bgr.Rows)])
+                using (var right = roiMask[new Rect(bgr.Cols - marginX, 0, marginX, bgr.Rows)])
                 {
-                    t1.SetTo(Scalar.All(255));
-                    t2.SetTo(Scalar.All(255));
-                    t3.SetTo(Scalar.All(255));
+                    top.SetTo(Scalar.All(255));
+                    left.SetTo(Scalar.All(255));
+                    right.SetTo(Scalar.All(255));
                 }
 
                 Cv2.MeanStdDev(hsv, out Scalar mean, out Scalar stdDev, roiMask);
