@@ -69,8 +69,6 @@ namespace PetDesktop.Services
             {
                 // A constructor that throws is never disposed by the caller's using block, so the
                 // capture and the temp copy are released here.
-                Capture.Dispose();
-                Capture = null;
                 Dispose();
                 throw new PetDesktopException(
                     "无法打开视频：" + path + Environment.NewLine +
